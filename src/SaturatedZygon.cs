@@ -265,6 +265,9 @@ namespace SaturatedZygon
                 {
                     __instance.Player.OnSetMovementSpeed -= speedDelegate;
                 }
+
+                // The next enable starts from the properties that are equipped then.
+                ZygonUpgrade.ResetPluginStats(__instance);
             }
         }
         #endregion

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using Pigeon.Movement;
 using SaturatedZygon;
 using UnityEngine;
 using Xunit;
@@ -15,6 +17,9 @@ namespace SaturatedZygon.Tests
         internal static ZygonPlugin Plugin;
         internal static readonly string LoadLog, SoundLog;
         internal static readonly uint SoundBeforeInit;
+        internal const int Saturated = 19998501, Frenzy = 19998502;
+        internal static readonly Gear DiscGear = new() { apiName = "photondisc" };
+        internal static readonly string RegisterWithoutGearLog;
 
         static Host()
         {
@@ -23,6 +28,35 @@ namespace SaturatedZygon.Tests
             SoundBeforeInit = ZygonPlugin.Ice_Shard_Sound;
             AkUnitySoundEngine.Init();
             SoundLog = Capture(() => MonoBehaviour.RunFrame(0.5f));
+            Keywords.LoadKeywords();
+            // Upgrades are registered once before the disc is in the gear list, then twice after.
+            RegisterWithoutGearLog = Capture(PlayerData.RegisterUpgrades);
+            PlayerData.gear.Add(DiscGear);
+            PlayerData.RegisterUpgrades();
+            PlayerData.RegisterUpgrades();
+        }
+
+        // A fresh local player holding a fresh disc attuned to shock, these upgrades equipped and enabled.
+        internal static PhotonDisc Equip(params int[] upgradeIds)
+        {
+            var player = new Player();
+            var disc = new PhotonDisc { Player = player };
+            disc.GrenadeData.attunedElement = EffectType.Shock;
+            player.ThrowableGear = disc;
+            Player.LocalPlayer = player;
+            disc.equipped.AddRange(DiscGear.upgrades.Where(upgrade => upgradeIds.Contains(upgrade.id)));
+            disc.OnUpgradesEnabled();
+            return disc;
+        }
+
+        // 10 damage of this element dealt by the disc's player.
+        internal static float Damage(PhotonDisc disc, EffectType effect)
+        {
+            var data = new DamageCallbackData();
+            data.damageData.damage = 10f;
+            data.damageData.effect = effect;
+            disc.Player.OnBeforeDamage?.Invoke(ref data);
+            return data.damageData.damage;
         }
 
         internal static string Capture(Action action)
