@@ -20,6 +20,9 @@ public enum Rarity { Medical }
 
 public interface IDamageSource { }
 
+// Host: a weapon other than the disc.
+public class Gun : IDamageSource { }
+
 public delegate void MutableDamageCallback(ref DamageCallbackData data);
 public delegate void KillCallback(in KillCallbackData data);
 public delegate void RefAction<T>(ref T value);
