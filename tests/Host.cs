@@ -59,6 +59,35 @@ namespace SaturatedZygon.Tests
             return data.damageData.damage;
         }
 
+        // One frame of 0.5 s in which the disc updates, or as many as fill these seconds.
+        internal static void Frame(PhotonDisc disc)
+        {
+            MonoBehaviour.RunFrame(0.5f);
+            disc.Update();
+        }
+
+        internal static void Frames(PhotonDisc disc, float seconds)
+        {
+            for (float time = 0f; time < seconds; time += 0.5f) Frame(disc);
+        }
+
+        // Ten stacks of fire, shock and acid from this source, each on a fresh target.
+        internal static void Saturate(IDamageSource source)
+        {
+            foreach (var element in new[] { EffectType.Fire, EffectType.Shock, EffectType.Acid })
+            {
+                new StatusEffect(element).Add(10f, source);
+            }
+        }
+
+        // The element a disc thrown now carries.
+        internal static EffectType Throw(PhotonDisc disc)
+        {
+            var data = new BulletData();
+            disc.ModifyBulletData(ref data);
+            return data.damageEffect;
+        }
+
         internal static string Capture(Action action)
         {
             TextWriter console = Console.Out;
