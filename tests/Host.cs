@@ -28,7 +28,6 @@ namespace SaturatedZygon.Tests
             SoundBeforeInit = ZygonPlugin.Ice_Shard_Sound;
             AkUnitySoundEngine.Init();
             SoundLog = Capture(() => MonoBehaviour.RunFrame(0.5f));
-            Keywords.LoadKeywords();
             // Upgrades are registered once before the disc is in the gear list, then twice after.
             RegisterWithoutGearLog = Capture(PlayerData.RegisterUpgrades);
             PlayerData.gear.Add(DiscGear);
