@@ -8,7 +8,8 @@ namespace SaturatedZygon
         Waning
     }
 
-    // The game applies the property when the upgrade is equipped; it writes into the disc's stats.
+    // The game applies an equipped upgrade's property to its gear when the gear's upgrades are enabled;
+    // on a disc it writes its values into the disc's stats.
     public class UpgradeProperty_SaturatedZygon : UpgradeProperty
     {
         public float saturationDuration = 10f;
