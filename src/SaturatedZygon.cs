@@ -59,11 +59,6 @@ namespace SaturatedZygon
 
         }
 
-        public static MutableDamageCallback damageCallback;
-        public static KillCallback killCallback;
-        public static RefAction<float> speedDelegate;
-
-
         #region Helpers
         private static void ModifyMoveSpeed(ref float speed, PluginUpgradeStats stats)
         {
@@ -223,21 +218,25 @@ namespace SaturatedZygon
                 {
                     Pigeon.Movement.Player player = __instance.Player;
                     // Removal in OnUpgradesDisabled works only with this exact delegate instance,
-                    // so these static fields must still hold it when the upgrades are disabled.
-                    damageCallback = (ref DamageCallbackData data) => ModifyOutgoingDamageZygon(ref data, InstanceStats, __instance);
-                    killCallback = (in KillCallbackData data) => TrackKillSaturationProgress(data, InstanceStats);
+                    // so the disc's own stats hold it until the upgrades are disabled. Enabling
+                    // again first removes the ones this disc hooked before.
+                    player.OnBeforeDamage -= InstanceStats.damageCallback;
+                    player.OnKillTarget -= InstanceStats.killCallback;
+                    InstanceStats.damageCallback = (ref DamageCallbackData data) => ModifyOutgoingDamageZygon(ref data, InstanceStats, __instance);
+                    InstanceStats.killCallback = (in KillCallbackData data) => TrackKillSaturationProgress(data, InstanceStats);
 
                     // Add listeners
-                    player.OnBeforeDamage += damageCallback;
+                    player.OnBeforeDamage += InstanceStats.damageCallback;
                     // The kill callback is attached only when saturation is equipped. Disabling
                     // still removes it unconditionally.
-                    if (InstanceStats.saturationDuration > 0) player.OnKillTarget += killCallback;
+                    if (InstanceStats.saturationDuration > 0) player.OnKillTarget += InstanceStats.killCallback;
                 }
 
                 if (InstanceStats.frenzySpeed > 0)
                 {
-                    speedDelegate = (ref float speed) => ModifyMoveSpeed(ref speed, InstanceStats);
-                    __instance.Player.OnSetMovementSpeed += speedDelegate;
+                    __instance.Player.OnSetMovementSpeed -= InstanceStats.speedDelegate;
+                    InstanceStats.speedDelegate = (ref float speed) => ModifyMoveSpeed(ref speed, InstanceStats);
+                    __instance.Player.OnSetMovementSpeed += InstanceStats.speedDelegate;
                 }
             }
         }
@@ -257,13 +256,13 @@ namespace SaturatedZygon
                 if (stats.saturationDuration > 0 || stats.frenzyDuration > 0)
                 {
                     Pigeon.Movement.Player player = __instance.Player;
-                    player.OnBeforeDamage -= damageCallback;
-                    player.OnKillTarget -= killCallback;
+                    player.OnBeforeDamage -= stats.damageCallback;
+                    player.OnKillTarget -= stats.killCallback;
                 }
 
                 if (stats.frenzySpeed > 0)
                 {
-                    __instance.Player.OnSetMovementSpeed -= speedDelegate;
+                    __instance.Player.OnSetMovementSpeed -= stats.speedDelegate;
                 }
 
                 // The next enable starts from the properties that are equipped then.
@@ -724,6 +723,11 @@ namespace SaturatedZygon
         public SaturationType prevType = SaturationType.None;
 
         public const float vignetteDuration = 0.3f;
+
+        // The callbacks this disc hooked onto its player, kept per disc so each disc removes its own.
+        public MutableDamageCallback damageCallback;
+        public KillCallback killCallback;
+        public RefAction<float> speedDelegate;
 
         /// <summary>
         /// Progress is kept per damage source, so elements applied by different weapons never

@@ -64,6 +64,17 @@ namespace SaturatedZygon.Tests
             Assert.Equal(10f, Host.Damage(disc, EffectType.Fire));
             stats.saturationType = SaturationType.Frenzied;
             Assert.Equal(10f * (1 + stats.frenzyBoost), Host.Damage(disc, EffectType.Fire));
+
+            // A second disc on the player, and this disc enabled again, leave only what each disc hooked.
+            var second = new PhotonDisc { Player = player };
+            second.equipped.AddRange(disc.equipped);
+            second.OnUpgradesEnabled();
+            disc.OnUpgradesEnabled();
+            disc.OnUpgradesDisabled();
+            Assert.Single(player.OnBeforeDamage.GetInvocationList());
+            second.OnUpgradesDisabled();
+            Assert.Null(player.OnBeforeDamage);
+            Assert.Null(player.OnSetMovementSpeed);
         }
 
         [Fact]
