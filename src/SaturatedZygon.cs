@@ -437,7 +437,7 @@ namespace SaturatedZygon
                 {
                     var InstanceStats = ZygonUpgrade.GetStats(disc);
 
-                    if ((InstanceStats.saturationBoost > 0 || InstanceStats.frenzyBoost > 0))
+                    if (InstanceStats.saturationBoost > 0 || InstanceStats.frenzyBoost > 0)
                     {
                         // The prefix runs before Add, so Saturation is still the old fraction.
                         // Only the stacks that fit are counted. For example, at Saturation 0.7
@@ -555,7 +555,6 @@ namespace SaturatedZygon
             // on the next register callback.
             if (_registered)
                 return;
-            var log = ZygonPlugin.Logger;
             // Each upgrade takes its own offset from the shared base id: +1 here, +2 for Zygon
             // Frenzy.
             int id = ZygonPlugin.upgradeID + 1;
@@ -583,7 +582,7 @@ namespace SaturatedZygon
                     return;
                 }
                 _registered = true;
-                log.LogInfo($"Registered {upgradeName} on gear {ZygonPlugin.gearApiName} " +
+                ZygonPlugin.Logger.LogInfo($"Registered {upgradeName} on gear {ZygonPlugin.gearApiName} " +
                     $"(id={id}).");
             }
             catch (Exception ex)
@@ -628,7 +627,6 @@ namespace SaturatedZygon
         {
             if (_registered)
                 return;
-            var log = ZygonPlugin.Logger;
             int id = ZygonPlugin.upgradeID + 2;
 
             try
@@ -654,7 +652,7 @@ namespace SaturatedZygon
                     return;
                 }
                 _registered = true;
-                log.LogInfo($"Registered {upgradeName} on gear {ZygonPlugin.gearApiName} " +
+                ZygonPlugin.Logger.LogInfo($"Registered {upgradeName} on gear {ZygonPlugin.gearApiName} " +
                     $"(id={id}).");
             }
             catch (Exception ex)
@@ -828,12 +826,11 @@ namespace SaturatedZygon
                 var tex = new Texture2D(2, 2);
                 tex.LoadImage(imageData);
 
-                var icon = Sprite.Create(
+                return Sprite.Create(
                     tex,
                     new Rect(0, 0, tex.width, tex.height),
                     new Vector2(0.5f, 0.5f)
                 );
-                return icon;
             }
             catch (Exception ex)
             {
