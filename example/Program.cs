@@ -1,5 +1,5 @@
 // The host's part: the mod loader creates the plugin and Unity sends it Awake, then the game runs
-// frames, loads its keywords, registers upgrades and plays, so that every job of the plugin is seen.
+// frames, loads its keywords, registers upgrades and plays, so that all the plugin does is seen.
 using System;
 using System.Linq;
 using Pigeon.Movement;

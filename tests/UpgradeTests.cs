@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SaturatedZygon.Tests
 {
-    public class JobTests
+    public class UpgradeTests
     {
         [Fact]
         public void Keyword_WaneLoadsWithItsText()
